@@ -113,6 +113,8 @@ public class PluginTests : IDisposable
         Keyboard.current[key].wasPressedThisFrame = false;
     });
 
+    static object[] Lists(SelectableLevel level) => new object[] { level.Enemies, level.OutsideEnemies, level.DaytimeEnemies };
+
     static int MaskedSpawned => roundManager.SpawnedEnemies.Count(e => e.name == "Masked");
 
     [Fact]
@@ -170,14 +172,12 @@ public class PluginTests : IDisposable
     public void Disconnect_PutsTheOriginalListsAndMaxCountBack()
     {
         Load();
-        var (inside, outside, daytime) = (level.Enemies, level.OutsideEnemies, level.DaytimeEnemies);
+        var lists = Lists(level);
         roundManager.LoadNewLevel(1, level);
 
         gameNetwork.Disconnect();
 
-        Assert.Same(inside, level.Enemies);
-        Assert.Same(outside, level.OutsideEnemies);
-        Assert.Same(daytime, level.DaytimeEnemies);
+        Assert.Equal(lists, Lists(level), ReferenceEqualityComparer.Instance);
         Assert.Equal(2, masked.MaxCount);
     }
 
@@ -204,13 +204,11 @@ public class PluginTests : IDisposable
     public void BothOptionsOff_LeaveTheListsAlone_MaxMaskedZeroGivesMaxCountOne()
     {
         Load("[Spawning]\nInsideOnlyMasked = false\nRemoveOutsideEnemies = false\nMaxMasked = 0\n");
-        var (inside, outside, daytime) = (level.Enemies, level.OutsideEnemies, level.DaytimeEnemies);
+        var lists = Lists(level);
 
         roundManager.LoadNewLevel(1, level);
 
-        Assert.Same(inside, level.Enemies);
-        Assert.Same(outside, level.OutsideEnemies);
-        Assert.Same(daytime, level.DaytimeEnemies);
+        Assert.Equal(lists, Lists(level), ReferenceEqualityComparer.Instance);
         Assert.Equal(1, masked.MaxCount);
     }
 
