@@ -76,11 +76,12 @@ public class RoundManager : NetworkBehaviour
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1)
     {
         GameObject nearest = null;
+        float nearestDistance = float.PositiveInfinity;
         foreach (var node in insideAINodes)
         {
             float d = Vector3.Distance(node.transform.position, pos);
-            if (d <= sampleRadius && (nearest == null || d < Vector3.Distance(nearest.transform.position, pos)))
-                nearest = node;
+            if (d <= sampleRadius && d < nearestDistance)
+                (nearest, nearestDistance) = (node, d);
         }
         GotNavMeshPositionResult = nearest != null;
         return nearest != null ? nearest.transform.position : pos;
