@@ -16,7 +16,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using Object = UnityEngine.Object;
 
 namespace MaskmanOnlyRespawn
 {
@@ -86,14 +85,14 @@ namespace MaskmanOnlyRespawn
             }
 
             Log.LogMessage("========== MaskmanOnlyRespawn ==========");
-            Log.LogInfo($"Inside only Masked: {(InsideOnlyMasked.Value)} | Remove outside enemies: {(RemoveOutsideEnemies.Value)}");
-            Log.LogInfo($"Max Masked: {(MaxMasked.Value)} | Spawn on landing: {(SpawnOnLanding.Value)} | Spawn key: {(SpawnKeyParsed == Key.None ? "off" : SpawnKeyParsed.ToString())}");
+            Log.LogInfo($"Inside only Masked: {InsideOnlyMasked.Value} | Remove outside enemies: {RemoveOutsideEnemies.Value}");
+            Log.LogInfo($"Max Masked: {MaxMasked.Value} | Spawn on landing: {SpawnOnLanding.Value} | Spawn key: {(SpawnKeyParsed == Key.None ? "off" : SpawnKeyParsed.ToString())}");
             // Patches.Expected must match the number of patch methods in Patches, or this check
             // reports the wrong status.
             if (patchCount >= Patches.Expected)
-                Log.LogMessage($"Harmony patches: {(patchCount)}/{(Patches.Expected)} OK | Status: ENABLED (v{VERSION})");
+                Log.LogMessage($"Harmony patches: {patchCount}/{Patches.Expected} OK | Status: ENABLED (v{VERSION})");
             else
-                Log.LogError($"Harmony patches: {(patchCount)}/{(Patches.Expected)} | Status: ERROR");
+                Log.LogError($"Harmony patches: {patchCount}/{Patches.Expected} | Status: ERROR");
             Log.LogMessage("========================================");
         }
     }
