@@ -281,7 +281,7 @@ namespace MaskmanOnlyRespawn
             // The target is 4 units ahead, and GetNavMeshPosition looks for a walkable point
             // within radius 6 of it.
             Vector3 target = player.transform.position + player.transform.forward * 4f;
-            Vector3 pos = rm.GetNavMeshPosition(target, default(NavMeshHit), 6f, -1);
+            Vector3 pos = rm.GetNavMeshPosition(target, default(NavMeshHit), 6f, NavMesh.AllAreas);
             // Success is read from GotNavMeshPositionResult, not from the returned position.
             if (!rm.GotNavMeshPositionResult)
             {

@@ -73,7 +73,7 @@ public class RoundManager : NetworkBehaviour
     /// The walkable spots are the inside AI nodes: returns the one nearest to pos within
     /// sampleRadius, else pos itself, and tells which through GotNavMeshPositionResult.
     /// </summary>
-    public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1)
+    public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = NavMesh.AllAreas)
     {
         GameObject nearest = null;
         float nearestDistance = float.PositiveInfinity;

@@ -120,6 +120,11 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
     }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+    }
 }
 
 namespace UnityEngine.InputSystem
