@@ -56,7 +56,6 @@ public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; private set; }
 
-    public SelectableLevel currentLevel;
     public GameObject[] insideAINodes = new GameObject[0];
     public bool GotNavMeshPositionResult;
     public List<GameObject> SpawnedEnemies = new List<GameObject>();
@@ -66,7 +65,6 @@ public class RoundManager : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
-        currentLevel = newLevel;
     }
 
     /// <summary>
@@ -97,10 +95,6 @@ public class RoundManager : NetworkBehaviour
 
 public class GameNetworkManager : MonoBehaviour
 {
-    public static GameNetworkManager Instance { get; private set; }
-
-    private void Awake() => Instance = this;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect()
     {
